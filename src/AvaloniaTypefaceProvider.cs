@@ -344,7 +344,7 @@ namespace Avalonia.Svg.Skia
                         continue;
 
                     var fontManager = FontManager.Current;
-                    var fontFamily_ = isDefaultFamily ? FontFamily.Default : new FontFamily(family);
+                    var avaloniaFontFamily = isDefaultFamily ? FontFamily.Default : new FontFamily(family);
                     var avaloniaFontStyle = fontStyle switch
                     {
                         SKFontStyleSlant.Italic => FontStyle.Italic,
@@ -356,16 +356,16 @@ namespace Avalonia.Svg.Skia
 
                     // A plain family name is first tried as a "fonts:" resource; any recoverable
                     // failure here is logged and the ordinary lookup below still runs.
-                    if (!isDefaultFamily && fontFamily_.Key is null && fontFamily_.Name != "$Default")
+                    if (!isDefaultFamily && avaloniaFontFamily.Key is null && avaloniaFontFamily.Name != "$Default")
                     {
                         try
                         {
-                            var fontPageUri = new Uri($"fonts:{Uri.EscapeDataString(fontFamily_.Name)}", UriKind.Absolute);
-                            var pageFamily = new FontFamily($"{fontPageUri.AbsoluteUri}#{fontFamily_.Name}");
+                            var fontPageUri = new Uri($"fonts:{Uri.EscapeDataString(avaloniaFontFamily.Name)}", UriKind.Absolute);
+                            var pageFamily = new FontFamily($"{fontPageUri.AbsoluteUri}#{avaloniaFontFamily.Name}");
                             if (fontManager.TryGetGlyphTypeface(
                                     new Typeface(pageFamily, avaloniaFontStyle, avaloniaFontWeight, avaloniaFontStretch),
                                     out var pageGlyph)
-                                && MatchesFamily(pageGlyph, fontFamily_.Name))
+                                && MatchesFamily(pageGlyph, avaloniaFontFamily.Name))
                             {
                                 var pageTypeface = _fontData
                                     .GetValue(pageGlyph, _ => new FontData())
@@ -382,7 +382,7 @@ namespace Avalonia.Svg.Skia
                     }
 
                     var typeface = new Typeface(
-                        fontFamily_,
+                        avaloniaFontFamily,
                         avaloniaFontStyle,
                         avaloniaFontWeight,
                         avaloniaFontStretch);
@@ -392,7 +392,7 @@ namespace Avalonia.Svg.Skia
 
                     // A returned typeface whose names differ from the requested family is rejected
                     // so the next listed family gets a chance.
-                    if (!isDefaultFamily && fontFamily_.Key is null && fontFamily_.Name != "$Default" && !MatchesFamily(glyphTypeface, fontFamily_.Name))
+                    if (!isDefaultFamily && avaloniaFontFamily.Key is null && avaloniaFontFamily.Name != "$Default" && !MatchesFamily(glyphTypeface, avaloniaFontFamily.Name))
                         continue;
 
                     var skTypeface = _fontData
