@@ -360,18 +360,18 @@ namespace Avalonia.Svg.Skia
                     {
                         try
                         {
-                            var fontPageUri = new Uri($"fonts:{Uri.EscapeDataString(avaloniaFontFamily.Name)}", UriKind.Absolute);
-                            var pageFamily = new FontFamily($"{fontPageUri.AbsoluteUri}#{avaloniaFontFamily.Name}");
+                            var collectionUri = new Uri($"fonts:{Uri.EscapeDataString(avaloniaFontFamily.Name)}", UriKind.Absolute);
+                            var collectionFamily = new FontFamily($"{collectionUri.AbsoluteUri}#{avaloniaFontFamily.Name}");
                             if (fontManager.TryGetGlyphTypeface(
-                                    new Typeface(pageFamily, avaloniaFontStyle, avaloniaFontWeight, avaloniaFontStretch),
-                                    out var pageGlyph)
-                                && MatchesFamily(pageGlyph, avaloniaFontFamily.Name))
+                                    new Typeface(collectionFamily, avaloniaFontStyle, avaloniaFontWeight, avaloniaFontStretch),
+                                    out var collectionGlyphTypeface)
+                                && MatchesFamily(collectionGlyphTypeface, avaloniaFontFamily.Name))
                             {
-                                var pageTypeface = _fontData
-                                    .GetValue(pageGlyph, _ => new FontData())
-                                    .CreateTypeface(pageGlyph);
-                                if (pageTypeface is not null)
-                                    return pageTypeface;
+                                var collectionTypeface = _fontData
+                                    .GetValue(collectionGlyphTypeface, _ => new FontData())
+                                    .CreateTypeface(collectionGlyphTypeface);
+                                if (collectionTypeface is not null)
+                                    return collectionTypeface;
                             }
                         }
                         catch (Exception ex) when (IsRecoverableFontException(ex))
