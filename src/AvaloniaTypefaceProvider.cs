@@ -260,7 +260,7 @@ namespace Avalonia.Svg.Skia
 
                 var recordPosition = 12;
                 var tablePosition = 12 + outputTables * 16;
-                var headRecordPosition = 0;
+                var headTablePosition = 0;
                 // Tables are written in source order; the array starts zeroed, so padding bytes
                 // are zero.
                 for (var i = 0; i < tableCount; i++)
@@ -276,10 +276,10 @@ namespace Avalonia.Svg.Skia
                     bytes.Slice(tableOffset, tableLength).CopyTo(output.AsSpan(tablePosition));
                     if (tag == 0x68656164)
                     {
-                        headRecordPosition = tablePosition;
+                        headTablePosition = tablePosition;
                         // This field is zeroed before the table's checksum and the whole-file
                         // checksum are taken, and the adjustment is written into it at the end.
-                        output.AsSpan(headRecordPosition + 8, 4).Clear();
+                        output.AsSpan(headTablePosition + 8, 4).Clear();
                     }
 
                     // The source record supplies the tag and length; checksum and offset are
@@ -292,8 +292,8 @@ namespace Avalonia.Svg.Skia
                 }
 
                 // Runs after every table is written because the adjustment depends on the whole
-                // output; headCount == 1 guarantees headRecordPosition was set.
-                BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(headRecordPosition + 8, 4), 0xB1B0AFBA - CalculateChecksum(output));
+                // output; headCount == 1 guarantees headTablePosition was set.
+                BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(headTablePosition + 8, 4), 0xB1B0AFBA - CalculateChecksum(output));
                 return SKData.CreateCopy(output);
             }
 
