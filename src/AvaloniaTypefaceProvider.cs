@@ -178,7 +178,7 @@ namespace Avalonia.Svg.Skia
                 // Needs 12 header bytes, 4 per offset and 12 more for version 2; e.g. 3 faces in
                 // version 2 need 36 bytes. The sum is done in ulong so a huge count cannot
                 // overflow.
-                if (count == 0 || 12UL + (ulong)count * 4UL + (version == 0x00020000 ? 12UL : 0UL) > (ulong)bytes.Length)
+                if (count == 0 || 12UL + count * 4UL + (version == 0x00020000 ? 12UL : 0UL) > (ulong)bytes.Length)
                     return 0;
 
                 return (int)count;
